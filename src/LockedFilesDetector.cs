@@ -47,7 +47,7 @@ namespace lockdetector
 
             System.Diagnostics.Process[] processList = System.Diagnostics.Process.GetProcesses();
 
-            for (int i = 0; i <= processList.GetUpperBound(0) - 1; i++)
+            for (int i = 0; i <= processList.GetUpperBound(0); i++)
             {
                 Process p = processList[i];
 
