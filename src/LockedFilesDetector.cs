@@ -34,9 +34,9 @@ namespace lockdetector
 
         /// <summary>
         /// The ignore list is checked before the force list, so a name in both is ignored. Forced
-        /// processes are added without any module check. A process whose modules cannot be read,
-        /// because of denied access or exit, is skipped by the empty catch. Matching compares full
-        /// paths with case folded, so files must be full paths like module names.
+        /// processes are added without any module check. A process whose name or modules cannot be
+        /// read, because of denied access or exit, is skipped by the empty catch. Matching compares
+        /// full paths with case folded, so files must be full paths like module names.
         /// </summary>
         public static ArrayList GetLockingProceses(
             ArrayList files,
@@ -51,17 +51,17 @@ namespace lockdetector
             {
                 Process p = processList[i];
 
-                if (IsIgnoredProcess(p, ignoredProcessList))
-                    continue;
-
-                if (IsForcedToCheckProcess(p, forceToCheckProcessList))
-                {
-                    result.Add(p);
-                    continue;
-                }
-
                 try
                 {
+                    if (IsIgnoredProcess(p, ignoredProcessList))
+                        continue;
+
+                    if (IsForcedToCheckProcess(p, forceToCheckProcessList))
+                    {
+                        result.Add(p);
+                        continue;
+                    }
+
                     if (p.HasExited)
                         continue;
 
