@@ -253,22 +253,27 @@ namespace lockdetector
         }
 
         /// <summary>
-        /// Success is judged only by whether any shell process still appears in the fresh scan.
-        /// Other processes that appeared meanwhile are shown in the list instead.
+        /// The form closes with 0 only when the fresh scan is empty. A failure of the kill worker
+        /// is shown as it is; else the kill error is shown only while a shell process still
+        /// appears. Other processes that appeared meanwhile are shown in the list instead.
         /// </summary>
         void killWorker_RunWorkerCompleted(
             object sender, RunWorkerCompletedEventArgs e)
         {
             this.Cursor = Cursors.Default;
 
-            if (GetExplorerProcesses(mProcessList).Count == 0)
+            if (mProcessList.Count == 0)
             {
                 mReturnValue = 0;
                 Close();
                 return;
             }
 
-            ShowKillExploreresError();
+            if (e.Error != null)
+                MessageBox.Show(e.Error.Message, "Example Code Vault",
+                                MessageBoxButtons.OK, MessageBoxIcon.Error);
+            else if (GetExplorerProcesses(mProcessList).Count > 0)
+                ShowKillExploreresError();
             SetApplicationEnablement(true);
             FillProcessList();
         }
@@ -298,7 +303,8 @@ namespace lockdetector
 
         /// <summary>
         /// The extension is unregistered before any shell process is ended. A null list does
-        /// nothing. A failed kill is reported, and the remaining processes are still attempted.
+        /// nothing. Each kill waits for the process to end. A failed kill is reported, and the
+        /// remaining processes are still attempted.
         /// </summary>
         public static void KillExplorersAndRestart(
             ArrayList explorers, ProgramArguments arguments)
@@ -312,6 +318,7 @@ namespace lockdetector
                 try
                 {
                     p.Kill();
+                    p.WaitForExit();
                 }
                 catch (Exception ex)
                 {
@@ -343,8 +350,10 @@ namespace lockdetector
                 si.CreateNoWindow = true;
                 si.UseShellExecute = false;
 
-                Process p = Process.Start(si);
-                p.WaitForExit(5000);
+                using (Process p = Process.Start(si))
+                {
+                    p.WaitForExit(5000);
+                }
             }
             catch(Exception ex)
             {

@@ -123,5 +123,60 @@ namespace lockdetector.tests
                 }
             }
         }
+
+        [Fact]
+        public void KillThatLeavesAnotherHolderKeepsTheDialogOpenWithIt()
+        {
+            string folder = TestFolder.Create("a.dll", "ext.dll");
+            Process explorer = TestFolder.StartHolder("explorer", Path.Combine(folder, "ext.dll"));
+            Process later = null;
+            try
+            {
+                ArrayList files = new ArrayList(Directory.GetFiles(folder));
+                LockDetectorForm form = new LockDetectorForm(
+                    Scan(files), files, ProgramArguments.Parse(new string[] { folder }));
+                ListBox list = (ListBox)form.Controls["processListBox"];
+                string[] shown = null;
+
+                form.Shown += delegate { ((Button)form.Controls["OkButton"]).PerformClick(); };
+                Timer timer = new Timer();
+                timer.Interval = 50;
+                timer.Tick += delegate
+                {
+                    // Another application takes the files while the question is up, and the
+                    // dialog shows it once the kill is done.
+                    foreach (Form box in Application.OpenForms)
+                    {
+                        if (box != form && box.Controls.Count > 0)
+                        {
+                            if (later == null)
+                                later = TestFolder.StartHolder("later", Path.Combine(folder, "a.dll"));
+                            // The first button: Yes to the question, OK to any message.
+                            ((Button)box.Controls[0]).PerformClick();
+                            return;
+                        }
+                    }
+                    if (later != null && list.Items.Count > 0 && shown == null)
+                    {
+                        shown = Items(list);
+                        ((Button)form.Controls["cancelButt"]).PerformClick();
+                    }
+                };
+                timer.Start();
+                Application.Run(form);
+                timer.Dispose();
+
+                Assert.Equal(new string[] { "later (pid " + later.Id + ")" }, shown);
+                Assert.Equal(2, form.ReturnValue);
+            }
+            finally
+            {
+                foreach (Process p in new Process[] { explorer, later })
+                {
+                    if (p != null && !p.HasExited)
+                        p.Kill();
+                }
+            }
+        }
     }
 }
