@@ -14,6 +14,15 @@ namespace lockdetector.tests
             return LockedFilesDetector.GetLockingProceses(files, new ArrayList(), new ArrayList());
         }
 
+        /// <summary>
+        /// The dialog as Main opens it for the folder, with the processes found holding its files.
+        /// </summary>
+        static LockDetectorForm NewForm(string folder)
+        {
+            ArrayList files = new ArrayList(Directory.GetFiles(folder));
+            return new LockDetectorForm(Scan(files), files, ProgramArguments.Parse(new string[] { folder }));
+        }
+
         static string[] Items(ListBox list)
         {
             string[] items = new string[list.Items.Count];
@@ -81,9 +90,7 @@ namespace lockdetector.tests
             Process later = null;
             try
             {
-                ArrayList files = new ArrayList(Directory.GetFiles(folder));
-                LockDetectorForm form = new LockDetectorForm(
-                    Scan(files), files, ProgramArguments.Parse(new string[] { folder }));
+                LockDetectorForm form = NewForm(folder);
                 ListBox list = (ListBox)form.Controls["processListBox"];
                 Button refresh = (Button)form.Controls["RefreshButton"];
                 string[] refreshed = null;
@@ -132,9 +139,7 @@ namespace lockdetector.tests
             Process later = null;
             try
             {
-                ArrayList files = new ArrayList(Directory.GetFiles(folder));
-                LockDetectorForm form = new LockDetectorForm(
-                    Scan(files), files, ProgramArguments.Parse(new string[] { folder }));
+                LockDetectorForm form = NewForm(folder);
                 ListBox list = (ListBox)form.Controls["processListBox"];
                 string[] shown = null;
 
