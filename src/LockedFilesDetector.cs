@@ -69,13 +69,13 @@ namespace lockdetector
                     if (modules == null)
                         continue;
                     
-                    bool foundInRepo = false;
+                    bool foundInFiles = false;
 
                     foreach(string module in modules)
                     {
                         // One match is enough; the remaining modules of this process are not
                         // compared.
-                        if (foundInRepo)
+                        if (foundInFiles)
                             break;
 
                         foreach (string f in files)
@@ -86,7 +86,7 @@ namespace lockdetector
                             if (!result.Contains(p))
                                 result.Add(p);
 
-                            foundInRepo = true;
+                            foundInFiles = true;
                             break;
                         }
                     }
