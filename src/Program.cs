@@ -90,7 +90,6 @@ namespace lockdetector
 
                 return form.ReturnValue;
             }
-#pragma warning disable 0168
             catch (Exception ex)
             {
                 // Any exception ends the run with 1 after showing the message and stack trace.
@@ -100,7 +99,6 @@ namespace lockdetector
                                 MessageBoxIcon.Error);
                 return 1;
             }
-#pragma warning restore 0168
         }
     }
 }
